@@ -175,27 +175,39 @@ namespace ExchangeStandIn
 			return aInput;
 		}
 
+		// the values are read once; a policy that matches nothing leaves every mailbox as it was
 		private IEnumerable<PSObject> SetCASMailbox(IDictionary<string, object> aParameters, Collection<PSObject> aInput, PSDataStreams aStreams)
 		{
-			foreach (Mailbox mailbox in this.Find(this.Mailboxes, aParameters, "Identity", aStreams))
+			List<Mailbox> mailboxes = this.Find(this.Mailboxes, aParameters, "Identity", aStreams);
+			Dictionary<string, object> values = new Dictionary<string, object>();
+			foreach (KeyValuePair<string, object> parameter in aParameters.Where(p => !IsName(p.Key, "Identity")))
+			{
+				object value = parameter.Value;
+				if (IsName(parameter.Key, "ActiveSyncMailboxPolicy"))
+				{
+					List<Dictionary<string, object>> policies = this.Find(this.mPolicies, aParameters, parameter.Key, aStreams);
+					if (policies.Count == 0)
+					{
+						return aInput;
+					}
+					value = policies[0]["Name"];
+				}
+				else if (value is IEnumerable<string>)
+				{
+					value = ((IEnumerable<string>)value).ToArray();
+				}
+				values[parameter.Key] = value;
+			}
+			foreach (Mailbox mailbox in mailboxes)
 			{
 				bool isChanged = false;
-				foreach (KeyValuePair<string, object> parameter in aParameters.Where(p => !IsName(p.Key, "Identity")))
+				foreach (KeyValuePair<string, object> value in values)
 				{
-					object value = parameter.Value;
-					if (IsName(parameter.Key, "ActiveSyncMailboxPolicy"))
-					{
-						value = this.Find(this.mPolicies, aParameters, parameter.Key, aStreams).Select(p => p["Name"]).FirstOrDefault();
-					}
-					else if (value is IEnumerable<string>)
-					{
-						value = ((IEnumerable<string>)value).ToArray();
-					}
-					PropertyInfo property = typeof(Mailbox).GetProperty(parameter.Key,
+					PropertyInfo property = typeof(Mailbox).GetProperty(value.Key,
 						BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
 					object old = property.GetValue(mailbox, null);
-					isChanged |= old is string[] ? !((string[])old).SequenceEqual((string[])value) : !Object.Equals(old, value);
-					property.SetValue(mailbox, value, null);
+					isChanged |= old is string[] ? !((string[])old).SequenceEqual((string[])value.Value) : !Object.Equals(old, value.Value);
+					property.SetValue(mailbox, value.Value, null);
 				}
 				if (!isChanged)
 				{
