@@ -21,10 +21,10 @@ namespace VelnoVik
 			return policies[0];
 		}
 
+		// Exchange 2013 is NewActiveSyncPolicyGivesBackEveryField
 		[Theory]
 		[InlineData(K2007, 8)]
 		[InlineData(K2010, 14)]
-		[InlineData(K2013, 15)]
 		public void NewActiveSyncPolicyReadsBackOnEachVersion(string aSetupKey, int aMajor)
 		{
 			this.Start(aSetupKey, aMajor, true);
