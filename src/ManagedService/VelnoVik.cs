@@ -1311,7 +1311,7 @@ namespace VelnoVik
 				}
 				ps.AddParameter("AllowSimpleDevicePassword", aActiveSyncPolicy.mAllowSimpleDevicePassword);
 				ps.AddParameter("MaxAttachmentSize", this.IntToKilobytes(aActiveSyncPolicy.mMaxAttachmentSize));
-				ps.AddParameter("MinDevicePasswordLength", aActiveSyncPolicy.mMinDevicePasswordLength == -1 ? 
+				ps.AddParameter("MinDevicePasswordLength", aActiveSyncPolicy.mMinDevicePasswordLength == KUncheckedValue ? 
 					null : (object)aActiveSyncPolicy.mMinDevicePasswordLength);
 				ps.AddParameter("MaxInactivityTimeDeviceLock", this.IntToTimeSpan(aActiveSyncPolicy.mMaxInactivityTimeDeviceLock,
 					ETimeSpanDimension.Minutes));
