@@ -395,7 +395,6 @@ namespace VelnoVik
 							char[] splitter2 = { '.' };
 							string[] exch = exchVerInfo[0].Value.ToString().Split(splitter, 3)[1].Split(splitter2, 4);
 							exchMajorVer = Convert.ToInt32(exch[0]);
-							int minor = Convert.ToInt32(exch[2]);
 							isCorrectExchangeVersion = (exchMajorVer == this.mServerMajorVersion);
 						}
 						if (isCorrectExchangeVersion)
