@@ -357,7 +357,7 @@ namespace VelnoVik
 		public InvokeResultInfo GetAppliedPloicyInfo(out AppliedPloicyInfo[] aAppliedPloicyInfo)
 		{
 			aAppliedPloicyInfo = null;
-			ArrayList ploicyInfoList = new ArrayList();
+			ArrayList policyInfoList = new ArrayList();
 			InvokeResultInfo res;
 			Collection<PSObject> mailboxCred = null;
 			using(PowerShell ps = PowerShell.Create())
@@ -410,9 +410,9 @@ namespace VelnoVik
 									}
 									else if(mCredItem.Name == "ActiveSyncMailboxPolicy")
 									{
-										string idenityStr = mCredItem.Value.ToString();
+										string identityStr = mCredItem.Value.ToString();
 										string policyGuid = null;
-										res = this.GetActiveSyncPolicyGuid(idenityStr, out policyGuid);
+										res = this.GetActiveSyncPolicyGuid(identityStr, out policyGuid);
 										if (res.mError != null)
 										{
 											return res;
@@ -421,12 +421,12 @@ namespace VelnoVik
 									}
 								}
 							}
-							ploicyInfoList.Add(info);
+							policyInfoList.Add(info);
 						}
 					}
 				}
 			}
-			aAppliedPloicyInfo = (AppliedPloicyInfo[])ploicyInfoList.ToArray(typeof(AppliedPloicyInfo));
+			aAppliedPloicyInfo = (AppliedPloicyInfo[])policyInfoList.ToArray(typeof(AppliedPloicyInfo));
 			return res;
 		}
 
@@ -653,9 +653,9 @@ namespace VelnoVik
 									}
 									else if (curProperty.Name == "ActiveSyncMailboxPolicy")
 									{
-										string idenityStr = curProperty.Value.ToString();
+										string identityStr = curProperty.Value.ToString();
 										string policyGuid = null;
-										res = this.GetActiveSyncPolicyGuid(idenityStr, out policyGuid);
+										res = this.GetActiveSyncPolicyGuid(identityStr, out policyGuid);
 										if(res.mError != null)
 										{
 											return res;
@@ -1480,10 +1480,10 @@ namespace VelnoVik
 			if (cluster != null && cluster.Count() > 0)
 			{
 				PSObject domain = cluster.ElementAt(0);
-				ReadOnlyPSMemberInfoCollection<PSPropertyInfo> idenityName = domain.Properties.Match("Guid");
-				if (idenityName != null && idenityName.Count > 0 && idenityName[0].Value != null)
+				ReadOnlyPSMemberInfoCollection<PSPropertyInfo> identityName = domain.Properties.Match("Guid");
+				if (identityName != null && identityName.Count > 0 && identityName[0].Value != null)
 				{
-					aIdentity = idenityName[0].Value.ToString();
+					aIdentity = identityName[0].Value.ToString();
 				}
 				ReadOnlyPSMemberInfoCollection<PSPropertyInfo> displName = domain.Properties.Match("DomainName");
 				if (displName != null && displName.Count > 0 && displName[0].Value != null)
