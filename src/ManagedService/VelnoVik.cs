@@ -400,17 +400,17 @@ namespace VelnoVik
 						if (isCorrectExchangeVersion)
 						{
 							AppliedPloicyInfo info = new AppliedPloicyInfo();
-							foreach (var mCredItem in mcred.Properties)
+							foreach (var credItem in mcred.Properties)
 							{
-								if (mCredItem.Value != null)
+								if (credItem.Value != null)
 								{
-									if(mCredItem.Name == "Guid")
+									if(credItem.Name == "Guid")
 									{
-										info.mMailId = mCredItem.Value.ToString();
+										info.mMailId = credItem.Value.ToString();
 									}
-									else if(mCredItem.Name == "ActiveSyncMailboxPolicy")
+									else if(credItem.Name == "ActiveSyncMailboxPolicy")
 									{
-										string identityStr = mCredItem.Value.ToString();
+										string identityStr = credItem.Value.ToString();
 										string policyGuid = null;
 										res = this.GetActiveSyncPolicyGuid(identityStr, out policyGuid);
 										if (res.mError != null)
@@ -513,7 +513,7 @@ namespace VelnoVik
 											}
 											if (mobileDevices != null && mobileDevices.Count > 0)
 											{
-												ArrayList mDevicesList = new ArrayList();
+												ArrayList devicesList = new ArrayList();
 												foreach (var mobileDevice in mobileDevices)
 												{
 													if (mobileDevice.Properties != null && mobileDevice.Properties.Count() > 0)
@@ -638,11 +638,11 @@ namespace VelnoVik
 																	}
 																}
 															}
-															mDevicesList.Add(dinfo);
+															devicesList.Add(dinfo);
 														}
 													}
 												}
-												owner.mDevices = (DeviceInfo[])mDevicesList.ToArray(typeof(DeviceInfo));
+												owner.mDevices = (DeviceInfo[])devicesList.ToArray(typeof(DeviceInfo));
 											}
 
 										}							
