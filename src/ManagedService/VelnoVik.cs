@@ -1597,18 +1597,18 @@ namespace VelnoVik
 
 		private string GetPowerShellURL()
 		{
-			string neededKey64Bit = (string)Microsoft.Win32.Registry.GetValue(
+			string powerShellUrl = (string)Microsoft.Win32.Registry.GetValue(
 					"HKEY_LOCAL_MACHINE\\SOFTWARE\\DaldarioLab\\Components\\34\\Connectors\\KLMODEM\\1.0.0.0\\Conset", "PShellURL", null);
-			if (neededKey64Bit == null)
+			if (powerShellUrl == null)
 			{
-				neededKey64Bit = (string)Microsoft.Win32.Registry.GetValue(
+				powerShellUrl = (string)Microsoft.Win32.Registry.GetValue(
 						"HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\DaldarioLab\\Components\\34\\Connectors\\KLMODEM\\1.0.0.0\\Conset", "PShellURL", null);
 			}
-			if(neededKey64Bit == null)
+			if(powerShellUrl == null)
 			{
-				neededKey64Bit = "https://localhost/PowerShell";
+				powerShellUrl = "https://localhost/PowerShell";
 			}
-			return neededKey64Bit;
+			return powerShellUrl;
 		}
 
 		private bool GetServerVersionFromRegistry()
